@@ -232,7 +232,6 @@ namespace OpcClient.Tests
                 RedirectStandardError = true
             };
             _process = Process.Start(info);
-            _process.ErrorDataReceived += (sender, e) => { };
             _process.BeginErrorReadLine();
             Task<string> ready = Task.Run(() =>
             {
