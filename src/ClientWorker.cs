@@ -298,9 +298,10 @@ namespace NationalInstruments.Skyline.OpcClient
                 UserIdentity id = new UserIdentity(username, password);
 
                 // FirstOrDefault returns null when no UserName policy matches the configured
-                // security policy, and the next line then throws NullReferenceException.
+                // security policy; the identity then goes without a policy id, and the stack picks
+                // the endpoint's user-name policy by its token type.
                 UserTokenPolicy userTokenPolicy = _endpoint.Description.UserIdentityTokens.FirstOrDefault(x => x.SecurityPolicyUri == userNameSecurityPolicy && x.TokenType == UserTokenType.UserName);
-                id.PolicyId = userTokenPolicy.PolicyId;
+                id.PolicyId = userTokenPolicy?.PolicyId;
                 return new ResultTuple<UserIdentity>(id);
             }
             // Token types other than Anonymous and UserName are reported as NotSupported.
@@ -382,7 +383,8 @@ namespace NationalInstruments.Skyline.OpcClient
 
             // _subscription is null at this point, so AddNodesToMonitorInternal creates a fresh
             // subscription on the current session. The successful items are added to the
-            // handle-to-path mapping and counted again.
+            // handle-to-path mapping and counted again, so their old count is taken off first.
+            _myInfo.NumberOfMonitoredItems -= nodesToMonitor.Count;
             AddNodesToMonitorInternal(nodesToMonitor);
         }
 

@@ -820,12 +820,9 @@ namespace NationalInstruments.Skyline.OpcClient
 					continue;
 				}
 
-				// Attributes are recorded before the duplicate checks. A rejected duplicate
-				// therefore still leaves an entry, and a second request item with the same node id
-				// would throw on Add.
-				nodeIdsToAttributes.Add(item.OpcNodeId, monitoredItemAttributes);
-
-				if (_monitoredItems.Find(x => x.SessionId == id && x.OpcNodeId == opcNodeId).FirstOrDefault() != null)
+				// A node id already monitored, or given by an earlier item of this request, is a
+				// duplicate.
+				if (nodeIdsToAttributes.ContainsKey(opcNodeId) || _monitoredItems.Find(x => x.SessionId == id && x.OpcNodeId == opcNodeId).FirstOrDefault() != null)
 				{
 					failed.Add(item.OpcNodeId);
 					itemsToCreate.Remove(item);
@@ -844,6 +841,9 @@ namespace NationalInstruments.Skyline.OpcClient
 					errorEntry = AddInternalError(errorEntry, error, "monitored item", item.OpcNodeId);
 					continue;
 				}
+
+				// Attributes are recorded once an item has passed the duplicate checks.
+				nodeIdsToAttributes.Add(item.OpcNodeId, monitoredItemAttributes);
 			}
 
 			// Only validated items reach the OPC subscription. Nodes the server refuses are then
@@ -1339,7 +1339,7 @@ namespace NationalInstruments.Skyline.OpcClient
 						return new Variant(value.Int);
 
 					case "uint32":
-						return new Variant((uint)(value.Int));
+						return new Variant((uint)(value.UInt64));
 
 					case "uint64":
 						return new Variant(value.UInt64);

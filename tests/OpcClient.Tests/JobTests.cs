@@ -164,6 +164,10 @@ namespace OpcClient.Tests
             Assert.Equal("Connected", (string)secure["state"]);
             Assert.NotNull((string)secure["certificateInfo"]["name"]);
 
+            // A user name on the None endpoint, with no user token policy named.
+            JToken user = await _fixture.CreateSession("job08-user-none", "127.0.8.1", new { securityMode = "None", securityPolicy = "None", tokenType = "Username", userName = ServiceFixture.OpcUser, password = ServiceFixture.OpcPassword });
+            Assert.Equal("Connected", (string)user["state"]);
+
             // The session is stored, with its password encrypted.
             IMongoCollection<BsonDocument> stored = new MongoClient($"mongodb://{ServiceFixture.MongoUser}:{ServiceFixture.MongoPassword}@127.0.0.1:{_fixture.MongoPort}/opcclient")
                 .GetDatabase("opcclient").GetCollection<BsonDocument>("OpcCollection");
@@ -175,6 +179,7 @@ namespace OpcClient.Tests
 
             await _fixture.DeleteSession((string)anonymous["id"]);
             await _fixture.DeleteSession((string)secure["id"]);
+            await _fixture.DeleteSession((string)user["id"]);
         }
 
         [Fact]
@@ -392,6 +397,7 @@ namespace OpcClient.Tests
                 server.Start();
                 await ServiceFixture.WaitFor(async () => (string)(await _fixture.GetSession(id))["state"] == "Connected", "the session to reconnect", 60);
                 await _fixture.WaitForTagValue("tests.job22.counter", x => x != before);
+                Assert.Equal(1, (int)(await _fixture.GetSession(id))["numberOfMonitoredItems"]);
                 await _fixture.DeleteSession(id);
             }
         }

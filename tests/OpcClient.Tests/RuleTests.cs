@@ -142,8 +142,9 @@ namespace OpcClient.Tests
                 (new { displayName = "tests.rules.structure", opcNodeId = "i=2256" }, "i=2256", "MonitoredItemNotSupported"),
                 (new { displayName = "tests.rules.boolean2", opcNodeId = "ns=1;s=Demo.Boolean" }, "ns=1;s=Demo.Boolean", "MonitorAlreadyExists"),
                 (new { displayName = "tests.rules.taken", opcNodeId = "ns=1;s=Demo.DateTime" }, "ns=1;s=Demo.DateTime", "MonitorAlreadyExists"),
+                (new { displayName = "tests.rules.accepted2", opcNodeId = "ns=1;s=Demo.UInt32" }, "ns=1;s=Demo.UInt32", "MonitorAlreadyExists"),
             };
-            var (status, body) = await _fixture.Post($"/niopcclient/v1/sessions/{id}/monitoreditems", cases.Select(x => x.Item).Append(new { displayName = "tests.rules.accepted", opcNodeId = "ns=1;s=Demo.UInt32" }));
+            var (status, body) = await _fixture.Post($"/niopcclient/v1/sessions/{id}/monitoreditems", cases.Select(x => x.Item).Prepend(new { displayName = "tests.rules.accepted", opcNodeId = "ns=1;s=Demo.UInt32" }));
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(cases.Select(x => x.NodeId).OrderBy(x => x), body["failed"].ToObject<string[]>().OrderBy(x => x));
             foreach (var test in cases)
@@ -168,7 +169,7 @@ namespace OpcClient.Tests
             {
                 ("Boolean", "True", "True"),
                 ("Int32", "-17", "-17"),
-                ("UInt32", "123", "123"),
+                ("UInt32", "3000000000", "3000000000"),
                 ("Float", "1e39", float.MaxValue.ToString(CultureInfo.InvariantCulture)),
                 ("String", "hello", "hello"),
                 ("DateTime", "2026-01-02T03:04:05Z", new DateTime(2026, 1, 2, 3, 4, 5).ToString(CultureInfo.InvariantCulture)),
