@@ -165,7 +165,7 @@ namespace OpcClient.Tests
             Assert.NotNull((string)secure["certificateInfo"]["name"]);
 
             // A user name on the None endpoint, with no user token policy named.
-            JToken user = await _fixture.CreateSession("job08-user-none", "127.0.8.1", new { securityMode = "None", securityPolicy = "None", tokenType = "Username", userName = ServiceFixture.OpcUser, password = ServiceFixture.OpcPassword });
+            JToken user = await _fixture.CreateSession("job08-user-none", "127.0.8.1", new { securityMode = "None", securityPolicy = "None", tokenType = "Username", userName = ServiceFixture.OpcUser, password = ServiceFixture.OpcPassword }, useDiscoveryCertificate: true);
             Assert.Equal("Connected", (string)user["state"]);
 
             // The session is stored, with its password encrypted.
