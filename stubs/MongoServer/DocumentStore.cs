@@ -1,10 +1,12 @@
 // Stand-in for a MongoDB server's storage and query engine: collections kept in memory for as long as
-// the process runs, with the filters (equality, $eq, $ne, $in, $and) and updates ($set) that
-// MongoDB.Driver renders for the service.
+// the process runs (and, with a data file, loaded from it and written back after each change), with the
+// filters (equality, $eq, $ne, $in, $and) and updates ($set) that MongoDB.Driver renders for the service.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
 
 namespace MongoServer
 {
@@ -12,6 +14,20 @@ namespace MongoServer
     internal sealed class DocumentStore
     {
         private readonly Dictionary<string, List<BsonDocument>> _collections = new Dictionary<string, List<BsonDocument>>();
+        private readonly string _file;
+
+        /// <summary>In memory only, or, with a file, loaded from it when it exists and written to it after each insert, update or delete.</summary>
+        public DocumentStore(string file = null)
+        {
+            _file = file;
+            if (file != null && File.Exists(file))
+            {
+                foreach (var element in BsonSerializer.Deserialize<BsonDocument>(File.ReadAllBytes(file)))
+                {
+                    _collections[element.Name] = element.Value.AsBsonArray.Select(d => d.AsBsonDocument).ToList();
+                }
+            }
+        }
 
         /// <summary>Runs insert, find, update or delete; false if the command is none of them. Throws on a bad command.</summary>
         public bool TryExecute(string name, string db, BsonDocument command, out BsonDocument reply)
@@ -68,6 +84,10 @@ namespace MongoServer
                         break;
                 }
                 reply.InsertAt(0, new BsonElement("n", n));
+                if (_file != null)
+                {
+                    File.WriteAllBytes(_file, new BsonDocument(_collections.Select(c => new BsonElement(c.Key, new BsonArray(c.Value)))).ToBson());
+                }
                 return true;
             }
         }

@@ -23,16 +23,17 @@ namespace MongoServer
         private static readonly BsonArray Mechanisms = new BsonArray { "SCRAM-SHA-1", "SCRAM-SHA-256" };
         private readonly string _user;
         private readonly string _password;
-        private readonly DocumentStore _store = new DocumentStore();
+        private readonly DocumentStore _store;
         private readonly ConcurrentDictionary<TcpClient, bool> _clients = new ConcurrentDictionary<TcpClient, bool>();
         private TcpListener _listener;
         private int _lastId;
 
-        /// <summary>Creates the server for one user and password.</summary>
-        public MongoStandInServer(string user, string password)
+        /// <summary>Creates the server for one user and password; with a data folder, the collections are kept in a file there.</summary>
+        public MongoStandInServer(string user, string password, string dbPath = null)
         {
             _user = user;
             _password = password;
+            _store = new DocumentStore(dbPath == null ? null : Path.Combine(dbPath, "collections.bson"));
         }
 
         /// <summary>Listens on 127.0.0.1 at the port (0: a free one); returns the port bound.</summary>

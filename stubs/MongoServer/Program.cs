@@ -1,4 +1,5 @@
-// Stand-in for the mongod command line: runs the in-memory MongoDB server on 127.0.0.1 until Ctrl+C or SIGTERM.
+// Stand-in for the mongod command line: runs the in-memory MongoDB server on 127.0.0.1 until Ctrl+C or SIGTERM;
+// with --dbpath, its collections are kept in a file in that folder.
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -7,15 +8,16 @@ namespace MongoServer
 {
     internal static class Program
     {
-        // MongoServer [--port N] --user U --password P
+        // MongoServer [--port N] [--dbpath DIR] --user U --password P
         private static int Main(string[] args)
         {
-            string port = "27018", user = null, password = null;
+            string port = "27018", dbPath = null, user = null, password = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 _ = args[i] switch
                 {
                     "--port" => port = args[i + 1],
+                    "--dbpath" => dbPath = args[i + 1],
                     "--user" => user = args[i + 1],
                     "--password" => password = args[i + 1],
                     _ => user = password = null,
@@ -23,11 +25,11 @@ namespace MongoServer
             }
             if (user == null || password == null || args.Length % 2 != 0 || !int.TryParse(port, out var number))
             {
-                Console.Error.WriteLine("usage: MongoServer [--port N] --user U --password P");
+                Console.Error.WriteLine("usage: MongoServer [--port N] [--dbpath DIR] --user U --password P");
                 return 2;
             }
             using var stop = new ManualResetEventSlim();
-            using var server = new MongoStandInServer(user, password);
+            using var server = new MongoStandInServer(user, password, dbPath);
             Console.CancelKeyPress += (sender, e) =>
             {
                 e.Cancel = true;

@@ -40,6 +40,7 @@ public abstract class ManagedServiceBase : IDisposable
         try
         {
             List<SectionKeyValues> sections = ConfigurationFilePath == null ? new List<SectionKeyValues>() : ConfigurationManagerService.ReadFile(ConfigurationFilePath);
+            TagServiceStandIn.UseFile(ConfigurationManagerService.GetValue(ConfigurationManagerService.GetSection(sections, "TagService"), "File", null));
             Error error = TrySetConfiguration(sections);
             if (error != null)
             {

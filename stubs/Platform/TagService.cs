@@ -1,6 +1,7 @@
 // Stand-in for the platform's tag services (tag info and tag ingestion): one in-memory tag store per
-// process that answers the service's messages, broadcasts ingested values and deleted tags, and offers
-// HTTP routes to read a tag, write its current value and delete it.
+// process (its tags kept in a file when the configuration names one) that answers the service's
+// messages, broadcasts ingested values and deleted tags, and offers HTTP routes to read a tag, write its
+// current value and delete it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,6 +23,7 @@ internal static class TagServiceStandIn
 {
     private static readonly ErrorCode TagNotFound = ErrorCode.Register("Tag", "TagNotFound", "No tag with path '{0}' exists.", HttpStatusCode.NotFound);
     private static readonly Dictionary<string, (Tag Tag, TimestampedValue Current)> Tags = new Dictionary<string, (Tag, TimestampedValue)>();
+    private static string _file;
 
     internal static readonly Route[] Routes =
     {
@@ -30,6 +32,31 @@ internal static class TagServiceStandIn
         new Route("DELETE", "/nitag", "v1/tags/{path}", HttpStatusCode.NoContent, (request, values) =>
             Delete(new List<string> { values["path"] }).Count > 0 ? HttpResponse.NoContent : new HttpResponse(new Error(TagNotFound, values["path"])))
     };
+
+    /// <summary>With a file, loads the tags it holds and writes them there when a tag is created or deleted; with null, memory only.</summary>
+    internal static void UseFile(string file)
+    {
+        lock (Tags)
+        {
+            _file = file;
+            if (file != null && File.Exists(file))
+            {
+                foreach (Tag tag in JsonConvert.DeserializeObject<List<Tag>>(File.ReadAllText(file)))
+                {
+                    Tags.TryAdd(tag.Path, (tag, null));
+                }
+            }
+        }
+    }
+
+    // Writes the tags (without values) to the file, if any; called under the lock.
+    private static void Save()
+    {
+        if (_file != null)
+        {
+            File.WriteAllText(_file, JsonConvert.SerializeObject(Tags.Values.Select(e => e.Tag), Formatting.Indented));
+        }
+    }
 
     /// <summary>Answers a message; null when it has no reply.</summary>
     public static GenericMessage Handle(GenericMessage message)
@@ -48,6 +75,7 @@ internal static class TagServiceStandIn
                 lock (Tags)
                 {
                     Tags[tag.Path] = (tag, Tags.TryGetValue(tag.Path, out var old) ? old.Current : null);
+                    Save();
                 }
                 return new GenericResponse();
             case TagInfoQueryTagsRequest query:
@@ -94,6 +122,10 @@ internal static class TagServiceStandIn
         lock (Tags)
         {
             deleted = (paths ?? new List<string>()).Where(p => p != null && Tags.Remove(p)).ToList();
+            if (deleted.Count > 0)
+            {
+                Save();
+            }
         }
         if (deleted.Count > 0)
         {
