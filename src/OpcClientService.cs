@@ -108,8 +108,7 @@ namespace NationalInstruments.Skyline.OpcClient
 			// This blocks until the certificates are validated, so workers created next always
 			// have _defaultApp and _certManager set.
 			InitializeApplication(opcSescion).Wait();
-			CreateWorkersFromDatabase();
-			return null;
+			return CreateWorkersFromDatabase();
 		}
 
 		protected override void Shutdown()
@@ -181,10 +180,14 @@ namespace NationalInstruments.Skyline.OpcClient
 			}
 		}
 
-		private void CreateWorkersFromDatabase()
+		private Error CreateWorkersFromDatabase()
 		{
 			IEnumerable<ClientWorkerModel> clientWorkerInfos;
-			_database.GetClientWorkerInfos(out clientWorkerInfos, _requestCancellation.Token);
+			Error error = _database.GetClientWorkerInfos(out clientWorkerInfos, _requestCancellation.Token);
+			if (error != null)
+			{
+				return error;
+			}
 
 			List<Task<Error>> initializeNewWorkerTasks = new List<Task<Error>>();
 			List<ClientWorker> newWorkers = new List<ClientWorker>();
@@ -226,7 +229,7 @@ namespace NationalInstruments.Skyline.OpcClient
 				_clientWorkers.Add(worker);
 			}
 
-			CreateMonitoredItemsFromDatabase();
+			return CreateMonitoredItemsFromDatabase();
 		}
 
 		private bool IsClientWorkerInitTaskFaulted(Task<Error> task)
@@ -240,10 +243,14 @@ namespace NationalInstruments.Skyline.OpcClient
 			return task.IsFaulted || task.IsCanceled || (task.Exception != null);
 		}
 
-		private void CreateMonitoredItemsFromDatabase()
+		private Error CreateMonitoredItemsFromDatabase()
 		{
 			IEnumerable<MonitoredItemModel> monitoredItems;
-			_database.GetMonitoredItems(out monitoredItems, _requestCancellation.Token);
+			Error error = _database.GetMonitoredItems(out monitoredItems, _requestCancellation.Token);
+			if (error != null)
+			{
+				return error;
+			}
 			PartialErrorResult createMonitorsError = null;
 
 			var groupedItems = monitoredItems.GroupBy(x => x.SessionId, x => x, (key, x) => new { SessionId = key, Values = x.ToList() });
@@ -276,6 +283,7 @@ namespace NationalInstruments.Skyline.OpcClient
 					}
 				}
 			}
+			return null;
 		}
 
 		#endregion

@@ -110,7 +110,7 @@ namespace NationalInstruments.Skyline.OpcClient
                 var filter = Builders<ClientWorkerModel>.Filter.Where(s => !s.Url.Equals(string.Empty));
 
                 var result = collection.FindAsync(filter, null, cancellationTokenToken);
-                result.Wait(cancellationTokenToken);
+                result.GetAwaiter().GetResult();
                 info = result.Result.ToList();
             }
             catch (Exception exception) when (exception is MongoException || exception is TimeoutException)
@@ -164,13 +164,13 @@ namespace NationalInstruments.Skyline.OpcClient
 
                 // Update can be done one property at time
                 var update = Builders<ClientWorkerModel>.Update.Set(x => x.Name, worker.Name);
-                collection.UpdateOne(filter, update);
+                collection.UpdateOne(filter, update, cancellationToken: cancellationTokenToken);
 
                 update = Builders<ClientWorkerModel>.Update.Set(x => x.MonitoringInterval, worker.MonitoringInterval);
-                collection.UpdateOne(filter, update);
+                collection.UpdateOne(filter, update, cancellationToken: cancellationTokenToken);
 
                 update = Builders<ClientWorkerModel>.Update.Set(x => x.Endpoint, worker.Endpoint);
-                collection.UpdateOne(filter, update);
+                collection.UpdateOne(filter, update, cancellationToken: cancellationTokenToken);
             }
             catch (Exception exception) when (exception is MongoException || exception is TimeoutException)
             {
@@ -225,7 +225,7 @@ namespace NationalInstruments.Skyline.OpcClient
                 var filter = Builders<MonitoredItemModel>.Filter.Where(s => !s.SessionId.Equals(string.Empty) && !s.OpcNodeId.Equals(string.Empty));
 
                 var result = collection.FindAsync(filter, null, cancellationTokenToken);
-                result.Wait(cancellationTokenToken);
+                result.GetAwaiter().GetResult();
 
                 info = result.Result.ToList();
             }
@@ -330,7 +330,7 @@ namespace NationalInstruments.Skyline.OpcClient
                 var collection = _database.GetCollection<ClientWorkerModel>("OpcCollection");
                 var filter = Builders<ClientWorkerModel>.Filter.Where(s => s.Id.Equals(collectionId));
                 var result = collection.FindAsync(filter, null, cancellationTokenToken);
-                result.Wait(cancellationTokenToken);
+                result.GetAwaiter().GetResult();
                 url = result.Result.FirstOrDefault(cancellationTokenToken)?.Url;
             }
             catch (Exception exception) when (exception is MongoException || exception is TimeoutException)

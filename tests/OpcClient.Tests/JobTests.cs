@@ -60,6 +60,17 @@ namespace OpcClient.Tests
             Assert.NotNull(error);
             Assert.Contains("InvalidConfiguration", error.ToString());
 
+            // A database that fails while the stored sessions or monitored items are read stops the start with DatabaseError.
+            foreach (string collection in new[] { "OpcCollection", "MonitoredItems" })
+            {
+                using (FindDroppingProxy proxy = new FindDroppingProxy(_fixture.MongoPort, collection))
+                {
+                    string droppingConfig = _fixture.WriteConfig("dropped-find.json", ServiceFixture.MongoPassword, proxy.Port);
+                    error = Record.Exception(() => _fixture.CreateService(droppingConfig, new ManualResetEvent(false)));
+                    Assert.Contains("DatabaseError", error?.ToString());
+                }
+            }
+
             Assert.Equal(HttpStatusCode.OK, (await _fixture.Get("/niopcclient")).Status);
             await _fixture.StopService();
             _fixture.StartService();

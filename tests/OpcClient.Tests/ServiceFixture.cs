@@ -50,7 +50,7 @@ namespace OpcClient.Tests
         public HttpClient Http { get; }
         public ManagedServiceBase Service { get; private set; }
 
-        public string WriteConfig(string name, string mongoPassword)
+        public string WriteConfig(string name, string mongoPassword, int mongoPort = 0)
         {
             string path = Path.Combine(_directory, name);
             JObject config = new JObject
@@ -59,7 +59,7 @@ namespace OpcClient.Tests
                 ["OpcClient"] = new JObject
                 {
                     ["Mongo.Host"] = "127.0.0.1",
-                    ["Mongo.Port"] = MongoPort.ToString(),
+                    ["Mongo.Port"] = (mongoPort == 0 ? MongoPort : mongoPort).ToString(),
                     ["Mongo.User"] = MongoUser,
                     ["Mongo.Password"] = mongoPassword,
                     ["Mongo.Database"] = "opcclient",
@@ -255,6 +255,54 @@ namespace OpcClient.Tests
         }
 
         public void Dispose() => Stop();
+    }
+
+    /// <summary>Passes MongoDB traffic on to the stand-in, and drops the connection when a find on the named collection passes.</summary>
+    public sealed class FindDroppingProxy : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+
+        public FindDroppingProxy(int mongoPort, string collection)
+        {
+            byte[] find = Encoding.UTF8.GetBytes("\u0002find\0");
+            byte[] name = Encoding.UTF8.GetBytes(collection);
+            _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    TcpClient client = await _listener.AcceptTcpClientAsync();
+                    TcpClient server = new TcpClient("127.0.0.1", mongoPort);
+                    _ = Pipe(client, server, data => data.IndexOf(find) >= 0 && data.IndexOf(name) >= 0);
+                    _ = Pipe(server, client, data => false);
+                }
+            });
+        }
+
+        public int Port { get; }
+
+        private delegate bool Drop(ReadOnlySpan<byte> data);
+
+        private static async Task Pipe(TcpClient from, TcpClient to, Drop drop)
+        {
+            byte[] buffer = new byte[65536];
+            try
+            {
+                int read;
+                while ((read = await from.GetStream().ReadAsync(buffer)) > 0 && !drop(buffer.AsSpan(0, read)))
+                {
+                    await to.GetStream().WriteAsync(buffer.AsMemory(0, read));
+                }
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            {
+            }
+            from.Close();
+            to.Close();
+        }
+
+        public void Dispose() => _listener.Stop();
     }
 
     [CollectionDefinition("service")]
