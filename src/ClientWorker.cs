@@ -352,11 +352,14 @@ namespace NationalInstruments.Skyline.OpcClient
             {
                 return;
             }
-            // The old session is disposed before the new one is taken from the handler. The
-            // subscriptions are then rebuilt on the new session before the handler is released and
-            // the state returns to Connected.
-            _session.Dispose();
-            _session = _reconnectHandler.Session;
+            // The old session is disposed before the new one is taken from the handler, unless the
+            // handler reconnected the same session. The subscriptions are then rebuilt on the
+            // current session before the handler is released and the state returns to Connected.
+            if (!ReferenceEquals(_session, _reconnectHandler.Session))
+            {
+                _session.Dispose();
+                _session = _reconnectHandler.Session;
+            }
             RecreateSubscription();
 
             _reconnectHandler.Dispose();
@@ -383,8 +386,13 @@ namespace NationalInstruments.Skyline.OpcClient
 
             // _subscription is null at this point, so AddNodesToMonitorInternal creates a fresh
             // subscription on the current session. The successful items are added to the
-            // handle-to-path mapping and counted again, so their old count is taken off first.
+            // handle-to-path mapping and counted again, so their old mappings and count are taken
+            // off first.
             _myInfo.NumberOfMonitoredItems -= nodesToMonitor.Count;
+            lock (_monitoredItemIdToPathMapping)
+            {
+                _monitoredItemIdToPathMapping.Clear();
+            }
             AddNodesToMonitorInternal(nodesToMonitor);
         }
 
@@ -580,9 +588,14 @@ namespace NationalInstruments.Skyline.OpcClient
                 // The old way where the Browsetree not exists
                 XElement tree = CreateBrowseTree();
                 // The first browse always starts at the root and ignores browsePath. The returned
-                // element is a copy, so the caller cannot alter the cache, and any browse error is
-                // dropped here.
-                BrowseNodeRecursively(ref tree, maxDepth);
+                // element is a copy, so the caller cannot alter the cache. On a browse error the
+                // partial tree is not kept as the cache, and the error is returned.
+                Error err = BrowseNodeRecursively(ref tree, maxDepth);
+                if (err != null)
+                {
+                    _browseTree = null;
+                    return err;
+                }
                 xmlNode = new System.Xml.Linq.XElement(tree);
                 return null;
             }
@@ -840,8 +853,12 @@ namespace NationalInstruments.Skyline.OpcClient
                 {
 
                     // ClientHandle is the key that OnBatchedNotification uses to map incoming
-                    // values back to the node id string.
-                    _monitoredItemIdToPathMapping.Add(item.ClientHandle, opcNodeId);
+                    // values back to the node id string. The notification thread reads the mapping,
+                    // so it is changed under its lock.
+                    lock (_monitoredItemIdToPathMapping)
+                    {
+                        _monitoredItemIdToPathMapping.Add(item.ClientHandle, opcNodeId);
+                    }
                     _myInfo.NumberOfMonitoredItems++;
                 }
 
@@ -872,9 +889,9 @@ namespace NationalInstruments.Skyline.OpcClient
                 {
                     NodeId expandedId = GetExpandedNodeId(opcNodeId);
                     // Items are matched by comparing the formatted start node id with the parsed
-                    // id. Ids that are not being monitored are silently skipped and are not
-                    // reported as failed.
-                    MonitoredItem item = _subscription.MonitoredItems.FirstOrDefault(x => (NodeId)x.StartNodeId.Format() == expandedId);
+                    // id. Ids that are not being monitored, or any id while there is no
+                    // subscription yet, are silently skipped and are not reported as failed.
+                    MonitoredItem item = _subscription?.MonitoredItems.FirstOrDefault(x => (NodeId)x.StartNodeId.Format() == expandedId);
                     if (item != null)
                     {
                         itemsToRemove.Add(item, opcNodeId);
@@ -894,8 +911,8 @@ namespace NationalInstruments.Skyline.OpcClient
                        new[] { exception.Message }));
             }
             
-            // The null-conditional leaves monitoredItems null when there is no subscription, and
-            // Contains then throws if there are items to remove.
+            // The null-conditional leaves monitoredItems null when there is no subscription, in
+            // which case there are no items to remove.
             var monitoredItems = _subscription?.MonitoredItems;
             foreach (var nodeToRemove in itemsToRemove)
             {
@@ -1053,10 +1070,18 @@ namespace NationalInstruments.Skyline.OpcClient
         {
             // Values are grouped by client handle so that one publish carries each node's whole
             // batch of changes in arrival order, rather than one publish per value. A handle with
-            // no entry in the path mapping makes the indexer throw here.
+            // no entry in the path mapping yet, such as one whose item is still being added, is
+            // skipped.
             foreach (var group in notification.MonitoredItems.GroupBy(x => x.ClientHandle, x => x.Value, (key, x) => new { ClientHandle = key, Values = x.ToList() }))
             {
-                string path = _monitoredItemIdToPathMapping[group.ClientHandle];
+                string path;
+                lock (_monitoredItemIdToPathMapping)
+                {
+                    if (!_monitoredItemIdToPathMapping.TryGetValue(group.ClientHandle, out path))
+                    {
+                        continue;
+                    }
+                }
 
                 List<DataValue> values = group.Values;
                 UpdateValues(path, values);

@@ -403,6 +403,8 @@ namespace OpcClient.Tests
                 await _fixture.WaitForTagValue("tests.job22.counter", x => x != null);
 
                 server.Stop();
+                // The first browse of the session fails on the lost server and answers its error, not an empty tree.
+                Assert.Equal(HttpStatusCode.InternalServerError, (await _fixture.Get($"/niopcclient/v1/sessions/{id}/browse/")).Status);
                 await ServiceFixture.WaitFor(async () => (string)(await _fixture.GetSession(id))["state"] != "Connected", "the session to show the loss");
                 string before = await _fixture.GetTagValue("tests.job22.counter");
                 server.Start();
