@@ -52,7 +52,7 @@ namespace NationalInstruments.Skyline.OpcClient.Errors
         /// <summary>
         /// Represents FileId not found error code
         /// </summary>
-        public static readonly ErrorCode FileIdNotFound = ErrorCode.Register("OpcClient", "FileIdNotFound", "File with id '{0}' not found.", HttpStatusCode.InternalServerError);
+        public static readonly ErrorCode FileIdNotFound = ErrorCode.Register("OpcClient", "FileIdNotFound", "File with id '{0}' not found.", HttpStatusCode.NotFound);
 
         /// <summary>
         /// Represents invalid URL error code

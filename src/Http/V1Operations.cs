@@ -29,7 +29,7 @@ namespace NationalInstruments.Skyline.OpcClient.Http
                     {"deleteCertificates", new Operation{Available = write, Version = 1}},
                     {"getEndpoints", new Operation{Available = read, Version = 1}},
                     {"getsessions", new Operation{Available = read, Version = 1}},
-                    {"modfiysessions", new Operation{Available = write, Version = 1}},
+                    {"modifysessions", new Operation{Available = write, Version = 1}},
                     {"deletesessions", new Operation{Available = write, Version = 1}},
                     {"getmonitoreditems", new Operation{Available = read, Version = 1}},
                     {"modifymonitoreditems", new Operation{Available = write, Version = 1}},
