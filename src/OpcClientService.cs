@@ -43,7 +43,7 @@ namespace NationalInstruments.Skyline.OpcClient
 		private const string _opcClientConfigSectionName = "NI.Skyline.Opc.Ua.Client";
 		private const string _opcClientApplicationName = "NISkylineOpcUAClientService";
 		private const string _opcUriScheme = "opc.tcp";
-		private const string _opcMaxUploadFileSizeConfgiName = "MaxUploadFileSize";
+		private const string _opcMaxUploadFileSizeConfigName = "MaxUploadFileSize";
 		private const int _maxUploadFileSizeDefaultValue = 65536;
 		private long _maxUploadFileSize = 0;
 		private OpcClientServiceDatabase _database = new OpcClientServiceDatabase();
@@ -97,9 +97,9 @@ namespace NationalInstruments.Skyline.OpcClient
 			RegisterWorkSubscriberCallback(typeof(TagNewTagsIngestedBroadcast), HandleTagValueUpdated);
 			RegisterWorkSubscriberCallback(typeof(TagInfoDeletedTagsBroadcast), HandleTagsDeleted);
 
-			Dictionary<string, string> opcSescion = ConfigurationManagerService.GetSection(sections, Name);
-			_maxUploadFileSize = ConfigurationManagerService.GetValue(opcSescion, _opcMaxUploadFileSizeConfgiName, _maxUploadFileSizeDefaultValue);
-			Error initializeDbError = _database.Initialize(opcSescion);
+			Dictionary<string, string> opcSection = ConfigurationManagerService.GetSection(sections, Name);
+			_maxUploadFileSize = ConfigurationManagerService.GetValue(opcSection, _opcMaxUploadFileSizeConfigName, _maxUploadFileSizeDefaultValue);
+			Error initializeDbError = _database.Initialize(opcSection);
 			if (initializeDbError != null)
 			{
 				return initializeDbError;
@@ -107,7 +107,7 @@ namespace NationalInstruments.Skyline.OpcClient
 
 			// This blocks until the certificates are validated, so workers created next always
 			// have _defaultApp and _certManager set.
-			InitializeApplication(opcSescion).Wait();
+			InitializeApplication(opcSection).Wait();
 			return CreateWorkersFromDatabase();
 		}
 
@@ -154,29 +154,29 @@ namespace NationalInstruments.Skyline.OpcClient
 			{
 				// Untrusted server certificates are handed to the certificate manager only when
 				// auto-accept is requested. The default app passes false.
-				config.CertificateValidator.CertificateValidation += UntustedCertificateEventHandler;
+				config.CertificateValidator.CertificateValidation += UntrustedCertificateEventHandler;
 			}
 
 			return new ExtendedApplicationInstance(appInstance);
 		}
 
-		private async Task InitializeApplication(Dictionary<string, string> opcSescion)
+		private async Task InitializeApplication(Dictionary<string, string> opcSection)
 		{
 			_defaultApp = await CreateApplicationInstance(false);
-			_defaultApp.SetSkylineConfiguration(opcSescion);
+			_defaultApp.SetSkylineConfiguration(opcSection);
 
 			_certManager = new OpcSslCertificateManager(_defaultApp.OpcUAApplicationInstance);
 
 			await _certManager.ValidateCertificates();
 		}
 
-		private void UntustedCertificateEventHandler(CertificateValidator validator, CertificateValidationEventArgs e)
+		private void UntrustedCertificateEventHandler(CertificateValidator validator, CertificateValidationEventArgs e)
 		{
 			// Only the untrusted-certificate error is handled. Other validation errors keep the
 			// validator's decision.
 			if (e.Error.StatusCode == StatusCodes.BadCertificateUntrusted)
 			{
-				e.Accept = _certManager.UntustedCertificateEventHandler(validator, e);
+				e.Accept = _certManager.UntrustedCertificateEventHandler(validator, e);
 			}
 		}
 
@@ -502,11 +502,11 @@ namespace NationalInstruments.Skyline.OpcClient
 					continue;
 				}
 
-				Error removeMonitcorsError = RemoveAllMonitoredItemsFromSession(sessionToRemove, sessionToDelete.RemoveTags);
-				if (removeMonitcorsError != null)
+				Error removeMonitorsError = RemoveAllMonitoredItemsFromSession(sessionToRemove, sessionToDelete.RemoveTags);
+				if (removeMonitorsError != null)
 				{
 					failed.Add(sessionToDelete.SessionId);
-					errorEntry = AddInternalError(errorEntry, removeMonitcorsError, "session", sessionToDelete.SessionId);
+					errorEntry = AddInternalError(errorEntry, removeMonitorsError, "session", sessionToDelete.SessionId);
 					continue;
 				}
 
@@ -711,8 +711,8 @@ namespace NationalInstruments.Skyline.OpcClient
 				}
 			}
 
-			List<string> opcNodesIds = itemsToDelete.Select(x => x.OpcNodeId).ToList();
-			PartialErrorResult partialSuccess = sessionWorker.RemoveNodesToMonitor(opcNodesIds);
+			List<string> opcNodeIds = itemsToDelete.Select(x => x.OpcNodeId).ToList();
+			PartialErrorResult partialSuccess = sessionWorker.RemoveNodesToMonitor(opcNodeIds);
 			if (partialSuccess != null)
 			{
 				foreach (MonitoredItemDeleteData itemToDelete in new List<MonitoredItemDeleteData>(itemsToDelete))
@@ -1374,9 +1374,9 @@ namespace NationalInstruments.Skyline.OpcClient
 			}
 		}
 
-		private void UpdateTagValueHandler(ClientWorker clinetWorker, string opcNodeId, List<TimestampedValue> updatedValues)
+		private void UpdateTagValueHandler(ClientWorker clientWorker, string opcNodeId, List<TimestampedValue> updatedValues)
 		{
-			string sessionId = clinetWorker.Info.Id;
+			string sessionId = clientWorker.Info.Id;
 			MonitoredItemModel monitoredItem = _monitoredItems.Find(x => (x.SessionId == sessionId) && (x.OpcNodeId == opcNodeId)).FirstOrDefault();
 			// Only Read-direction items in the Monitoring state are published. Paused items and
 			// items without a tag are ignored.

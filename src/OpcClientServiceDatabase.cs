@@ -70,9 +70,9 @@ namespace NationalInstruments.Skyline.OpcClient
         /// Saves the client worker infos in the database
         /// </summary>
         /// <param name="workerInfos">Client worker infos</param>
-        /// <param name="cancellationTokenToken">To cancel the operation</param>
+        /// <param name="cancellationToken">To cancel the operation</param>
         /// <returns>MessageBus <see cref="Error"/> </returns>
-        internal Error SaveClientWorkers(List<ClientWorkerModel> workerInfos, CancellationToken cancellationTokenToken)
+        internal Error SaveClientWorkers(List<ClientWorkerModel> workerInfos, CancellationToken cancellationToken)
         {
             try
             {
@@ -80,7 +80,7 @@ namespace NationalInstruments.Skyline.OpcClient
 
                 foreach (var workerInfo in workerInfos)
                 {
-                    collection.InsertOne(workerInfo, options: null, cancellationToken: cancellationTokenToken);
+                    collection.InsertOne(workerInfo, options: null, cancellationToken: cancellationToken);
                 }
             }
             catch (Exception exception) when (exception is MongoException || exception is TimeoutException)
@@ -99,9 +99,9 @@ namespace NationalInstruments.Skyline.OpcClient
         /// Gets all the client worker infos in the database
         /// </summary>
         /// <param name="info">out worker infos</param>
-        /// <param name="cancellationTokenToken">To cancel the operation</param>
+        /// <param name="cancellationToken">To cancel the operation</param>
         /// <returns>MessageBus <see cref="Error"/> </returns>
-        internal Error GetClientWorkerInfos(out IEnumerable<ClientWorkerModel> info, CancellationToken cancellationTokenToken)
+        internal Error GetClientWorkerInfos(out IEnumerable<ClientWorkerModel> info, CancellationToken cancellationToken)
         {
             info = null;
             try
@@ -109,7 +109,7 @@ namespace NationalInstruments.Skyline.OpcClient
                 var collection = _database.GetCollection<ClientWorkerModel>("OpcCollection");
                 var filter = Builders<ClientWorkerModel>.Filter.Where(s => !s.Url.Equals(string.Empty));
 
-                var result = collection.FindAsync(filter, null, cancellationTokenToken);
+                var result = collection.FindAsync(filter, null, cancellationToken);
                 result.GetAwaiter().GetResult();
                 info = result.Result.ToList();
             }
@@ -129,14 +129,14 @@ namespace NationalInstruments.Skyline.OpcClient
         /// Adds some new client worker to the database
         /// </summary>
         /// <param name="workerInfo">Client worker info to add</param>
-        /// <param name="cancellationTokenToken">To cancel the operation</param>
+        /// <param name="cancellationToken">To cancel the operation</param>
         /// <returns>MessageBus <see cref="Error"/> </returns>
-        internal Error AddClientWorker(ClientWorkerModel workerInfo, CancellationToken cancellationTokenToken)
+        internal Error AddClientWorker(ClientWorkerModel workerInfo, CancellationToken cancellationToken)
         {
 
             try
             {
-                _database.GetCollection<ClientWorkerModel>("OpcCollection").InsertOne(workerInfo, options: null, cancellationToken: cancellationTokenToken);
+                _database.GetCollection<ClientWorkerModel>("OpcCollection").InsertOne(workerInfo, options: null, cancellationToken: cancellationToken);
             }
             catch (Exception exception) when (exception is MongoException || exception is TimeoutException)
             {
@@ -153,9 +153,9 @@ namespace NationalInstruments.Skyline.OpcClient
         /// Updates some client worker in the database
         /// </summary>
         /// <param name="worker">Client worker to update</param>
-        /// <param name="cancellationTokenToken">To cancel the operation</param>
+        /// <param name="cancellationToken">To cancel the operation</param>
         /// <returns>MessageBus <see cref="Error"/> </returns>
-        internal Error UpdateClientWorker(ClientWorkerModel worker, CancellationToken cancellationTokenToken)
+        internal Error UpdateClientWorker(ClientWorkerModel worker, CancellationToken cancellationToken)
         {
             try
             {
@@ -164,13 +164,13 @@ namespace NationalInstruments.Skyline.OpcClient
 
                 // Update can be done one property at time
                 var update = Builders<ClientWorkerModel>.Update.Set(x => x.Name, worker.Name);
-                collection.UpdateOne(filter, update, cancellationToken: cancellationTokenToken);
+                collection.UpdateOne(filter, update, cancellationToken: cancellationToken);
 
                 update = Builders<ClientWorkerModel>.Update.Set(x => x.MonitoringInterval, worker.MonitoringInterval);
-                collection.UpdateOne(filter, update, cancellationToken: cancellationTokenToken);
+                collection.UpdateOne(filter, update, cancellationToken: cancellationToken);
 
                 update = Builders<ClientWorkerModel>.Update.Set(x => x.Endpoint, worker.Endpoint);
-                collection.UpdateOne(filter, update, cancellationToken: cancellationTokenToken);
+                collection.UpdateOne(filter, update, cancellationToken: cancellationToken);
             }
             catch (Exception exception) when (exception is MongoException || exception is TimeoutException)
             {
@@ -188,15 +188,15 @@ namespace NationalInstruments.Skyline.OpcClient
         /// Remove some client worker from the database
         /// </summary>
         /// <param name="workerInfo">Client worker to be removed</param>
-        /// <param name="cancellationTokenToken">To cancel the operation</param>
+        /// <param name="cancellationToken">To cancel the operation</param>
         /// <returns>MessageBus <see cref="Error"/> </returns>
-        internal Error RemoveClientWorker(ClientWorkerModel workerInfo, CancellationToken cancellationTokenToken)
+        internal Error RemoveClientWorker(ClientWorkerModel workerInfo, CancellationToken cancellationToken)
         {
             try
             {
                 var collection = _database.GetCollection<ClientWorkerModel>("OpcCollection");
                 var filter = Builders<ClientWorkerModel>.Filter.Where(x => x.Id.Equals(workerInfo.Id));
-                collection.DeleteOne(filter, cancellationTokenToken);
+                collection.DeleteOne(filter, cancellationToken);
             }
             catch (Exception exception) when (exception is MongoException || exception is TimeoutException)
             {
@@ -214,9 +214,9 @@ namespace NationalInstruments.Skyline.OpcClient
         /// Gets all MonitoredItems infos in the database
         /// </summary>
         /// <param name="info">Monitored items</param>
-        /// <param name="cancellationTokenToken">to cancel the operation</param>
+        /// <param name="cancellationToken">to cancel the operation</param>
         /// <returns>MessageBus <see cref="Error"/> </returns>
-        internal Error GetMonitoredItems(out IEnumerable<MonitoredItemModel> info, CancellationToken cancellationTokenToken)
+        internal Error GetMonitoredItems(out IEnumerable<MonitoredItemModel> info, CancellationToken cancellationToken)
         {
             info = null;
             try
@@ -224,7 +224,7 @@ namespace NationalInstruments.Skyline.OpcClient
                 var collection = _database.GetCollection<MonitoredItemModel>("MonitoredItems");
                 var filter = Builders<MonitoredItemModel>.Filter.Where(s => !s.SessionId.Equals(string.Empty) && !s.OpcNodeId.Equals(string.Empty));
 
-                var result = collection.FindAsync(filter, null, cancellationTokenToken);
+                var result = collection.FindAsync(filter, null, cancellationToken);
                 result.GetAwaiter().GetResult();
 
                 info = result.Result.ToList();
@@ -244,13 +244,13 @@ namespace NationalInstruments.Skyline.OpcClient
         /// Adds some monitored item to the database
         /// </summary>
         /// <param name="monitoredItem">Monitored item to add</param>
-        /// <param name="cancellationTokenToken">to cancel the operation</param>
+        /// <param name="cancellationToken">to cancel the operation</param>
         /// <returns>MessageBus <see cref="Error"/> </returns>
-        internal Error AddMonitoredItem(MonitoredItemModel monitoredItem, CancellationToken cancellationTokenToken)
+        internal Error AddMonitoredItem(MonitoredItemModel monitoredItem, CancellationToken cancellationToken)
         {
             try
             {
-                _database.GetCollection<MonitoredItemModel>("MonitoredItems").InsertOne(monitoredItem, options: null, cancellationToken: cancellationTokenToken);
+                _database.GetCollection<MonitoredItemModel>("MonitoredItems").InsertOne(monitoredItem, options: null, cancellationToken: cancellationToken);
             }
             catch (Exception exception) when (exception is MongoException || exception is TimeoutException)
             {
@@ -269,16 +269,16 @@ namespace NationalInstruments.Skyline.OpcClient
         /// </summary>
         /// <param name="worker">Client worker</param>
         /// <param name="monitoredItem">Monitored item to update</param>
-        /// <param name="cancellationTokenToken">to cancel the operation</param>
+        /// <param name="cancellationToken">to cancel the operation</param>
         /// <returns>MessageBus <see cref="Error"/> </returns>
-        internal Error UpdateMonitoredItem(ClientWorker worker, MonitoredItemModel monitoredItem, CancellationToken cancellationTokenToken)
+        internal Error UpdateMonitoredItem(ClientWorker worker, MonitoredItemModel monitoredItem, CancellationToken cancellationToken)
         {
             try
             {
                 var sessionId = monitoredItem.SessionId;
-                var mintoredItemNodeId = monitoredItem.OpcNodeId;
+                var monitoredItemNodeId = monitoredItem.OpcNodeId;
                 var collection = _database.GetCollection<MonitoredItemModel>("MonitoredItems");
-                var filter = Builders<MonitoredItemModel>.Filter.Where(x => x.SessionId == sessionId && x.OpcNodeId == mintoredItemNodeId);
+                var filter = Builders<MonitoredItemModel>.Filter.Where(x => x.SessionId == sessionId && x.OpcNodeId == monitoredItemNodeId);
                 var update = Builders<MonitoredItemModel>.Update.Set(x => x.State, monitoredItem.State);
                 collection.UpdateOne(filter, update);
             }
@@ -298,17 +298,17 @@ namespace NationalInstruments.Skyline.OpcClient
         /// Remove some monitored item from the database
         /// </summary>
         /// <param name="monitoredItem">Monitored item to be removed</param>
-        /// <param name="cancellationTokenToken">to cancel the operation</param>
+        /// <param name="cancellationToken">to cancel the operation</param>
         /// <returns>MessageBus <see cref="Error"/> </returns>
-        internal Error RemoveMonitoredItem(MonitoredItemModel monitoredItem, CancellationToken cancellationTokenToken)
+        internal Error RemoveMonitoredItem(MonitoredItemModel monitoredItem, CancellationToken cancellationToken)
         {
             try
             {
                 var sessionId = monitoredItem.SessionId;
-                var mintoredItemNodeId = monitoredItem.OpcNodeId;
+                var monitoredItemNodeId = monitoredItem.OpcNodeId;
                 var collection = _database.GetCollection<MonitoredItemModel>("MonitoredItems");
-                var filter = Builders<MonitoredItemModel>.Filter.Where(x => x.SessionId == sessionId && x.OpcNodeId == mintoredItemNodeId);
-                collection.DeleteOne(filter, cancellationTokenToken);
+                var filter = Builders<MonitoredItemModel>.Filter.Where(x => x.SessionId == sessionId && x.OpcNodeId == monitoredItemNodeId);
+                collection.DeleteOne(filter, cancellationToken);
             }
             catch (Exception exception) when (exception is MongoException || exception is TimeoutException)
             {
@@ -322,16 +322,16 @@ namespace NationalInstruments.Skyline.OpcClient
             return null;
         }
 
-        internal Error GetUrl(string collectionId, out string url, CancellationToken cancellationTokenToken)
+        internal Error GetUrl(string collectionId, out string url, CancellationToken cancellationToken)
         {
             url = null;
             try
             {
                 var collection = _database.GetCollection<ClientWorkerModel>("OpcCollection");
                 var filter = Builders<ClientWorkerModel>.Filter.Where(s => s.Id.Equals(collectionId));
-                var result = collection.FindAsync(filter, null, cancellationTokenToken);
+                var result = collection.FindAsync(filter, null, cancellationToken);
                 result.GetAwaiter().GetResult();
-                url = result.Result.FirstOrDefault(cancellationTokenToken)?.Url;
+                url = result.Result.FirstOrDefault(cancellationToken)?.Url;
             }
             catch (Exception exception) when (exception is MongoException || exception is TimeoutException)
             {

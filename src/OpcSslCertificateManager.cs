@@ -250,7 +250,7 @@ namespace NationalInstruments.Skyline.OpcClient
         /// <param name="validator">OPC certificate validator</param>
         /// <param name="e">Event args for certificate validation</param>
         /// <returns>True if ok, False otherwise</returns>
-        internal bool UntustedCertificateEventHandler(CertificateValidator validator, CertificateValidationEventArgs e)
+        internal bool UntrustedCertificateEventHandler(CertificateValidator validator, CertificateValidationEventArgs e)
         {
             if (e.Error.StatusCode == StatusCodes.BadCertificateUntrusted)
             {
