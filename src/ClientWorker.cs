@@ -47,7 +47,7 @@ namespace NationalInstruments.Skyline.OpcClient
         private SessionReconnectHandler _reconnectHandler;
         private XElement _browseTree;
         private const uint _browseFilter = 255u;
-        private Dictionary<uint, string> _monitoredItemIdToPathMapping = new Dictionary<uint, String>();
+        private Dictionary<uint, string> _clientHandleToNodeIdMapping = new Dictionary<uint, String>();
         private Subscription _subscription;
         private readonly NodeId _rootElement = ObjectIds.RootFolder;
         private Action<ClientWorker, string, List<TimestampedValue>> _tagPublisher;
@@ -66,7 +66,7 @@ namespace NationalInstruments.Skyline.OpcClient
         /// <param name="appInstance">Application instance for OPC client</param>
         /// <param name="certManager">Certificate manager instance for OPC client</param>
         /// <param name="info">Client worker model for this client worker</param>
-        /// <param name="tagPublisher">Tag publisher (WorkerManager.PublishTags)</param>
+        /// <param name="tagPublisher">Tag publisher (OpcClientService.UpdateTagValueHandler)</param>
         /// <param name="traceLogger">Instance of the message bus logger to log to.</param>
         /// <param name="tracePoint">TracePoint for this instance.</param>
         public ClientWorker(ExtendedApplicationInstance appInstance, OpcSslCertificateManager certManager, ClientWorkerModel info, Action<ClientWorker, string, List<TimestampedValue>> tagPublisher, TracePoint tracePoint, ITraceLogger traceLogger)
@@ -386,12 +386,12 @@ namespace NationalInstruments.Skyline.OpcClient
 
             // _subscription is null at this point, so AddNodesToMonitorInternal creates a fresh
             // subscription on the current session. The successful items are added to the
-            // handle-to-path mapping and counted again, so their old mappings and count are taken
+            // handle-to-node-id mapping and counted again, so their old mappings and count are taken
             // off first.
             _myInfo.NumberOfMonitoredItems -= nodesToMonitor.Count;
-            lock (_monitoredItemIdToPathMapping)
+            lock (_clientHandleToNodeIdMapping)
             {
-                _monitoredItemIdToPathMapping.Clear();
+                _clientHandleToNodeIdMapping.Clear();
             }
             AddNodesToMonitorInternal(nodesToMonitor);
         }
@@ -855,9 +855,9 @@ namespace NationalInstruments.Skyline.OpcClient
                     // ClientHandle is the key that OnBatchedNotification uses to map incoming
                     // values back to the node id string. The notification thread reads the mapping,
                     // so it is changed under its lock.
-                    lock (_monitoredItemIdToPathMapping)
+                    lock (_clientHandleToNodeIdMapping)
                     {
-                        _monitoredItemIdToPathMapping.Add(item.ClientHandle, opcNodeId);
+                        _clientHandleToNodeIdMapping.Add(item.ClientHandle, opcNodeId);
                     }
                     _myInfo.NumberOfMonitoredItems++;
                 }
@@ -976,12 +976,12 @@ namespace NationalInstruments.Skyline.OpcClient
         /// <summary>
         /// Read a specific node value and push it to the updates message bus
         /// </summary>
-        /// <param name="browseId">The node to read</param>
-        internal Error ReadNodeValue(string browseId)
+        /// <param name="opcNodeId">The node to read</param>
+        internal Error ReadNodeValue(string opcNodeId)
         {
             Error err = null;
 
-            NodeId nodeId = GetExpandedNodeId(browseId);
+            NodeId nodeId = GetExpandedNodeId(opcNodeId);
 
             DataValue dataValue = null;
             try
@@ -996,8 +996,8 @@ namespace NationalInstruments.Skyline.OpcClient
             }
 
             // This runs even when the read threw, in which case dataValue is null and an empty
-            // value list is published for browseId. The error is still returned to the caller.
-            UpdateValues(browseId, new List<DataValue> { dataValue });
+            // value list is published for opcNodeId. The error is still returned to the caller.
+            UpdateValues(opcNodeId, new List<DataValue> { dataValue });
 
             return err;
         }
@@ -1070,30 +1070,30 @@ namespace NationalInstruments.Skyline.OpcClient
         {
             // Values are grouped by client handle so that one publish carries each node's whole
             // batch of changes in arrival order, rather than one publish per value. A handle with
-            // no entry in the path mapping yet, such as one whose item is still being added, is
+            // no entry in the node id mapping yet, such as one whose item is still being added, is
             // skipped.
             foreach (var group in notification.MonitoredItems.GroupBy(x => x.ClientHandle, x => x.Value, (key, x) => new { ClientHandle = key, Values = x.ToList() }))
             {
-                string path;
-                lock (_monitoredItemIdToPathMapping)
+                string opcNodeId;
+                lock (_clientHandleToNodeIdMapping)
                 {
-                    if (!_monitoredItemIdToPathMapping.TryGetValue(group.ClientHandle, out path))
+                    if (!_clientHandleToNodeIdMapping.TryGetValue(group.ClientHandle, out opcNodeId))
                     {
                         continue;
                     }
                 }
 
                 List<DataValue> values = group.Values;
-                UpdateValues(path, values);
+                UpdateValues(opcNodeId, values);
             }
         }
 
         /// <summary>
         /// Update tag values on the message bus
         /// </summary>
-        /// <param name="path">the node browse path to assign values</param> 
+        /// <param name="opcNodeId">the node id to assign values</param> 
         /// <param name="values">values read from the updated node</param> 
-        private void UpdateValues(string path, IEnumerable<DataValue> values)
+        private void UpdateValues(string opcNodeId, IEnumerable<DataValue> values)
         {
             IEnumerable<TimestampedValue> timestampedValues = values
                 .Where(x => x != null && x.Value != null)
@@ -1108,8 +1108,8 @@ namespace NationalInstruments.Skyline.OpcClient
 
             // ToList forces the filtered sequence once, so the publisher receives a fixed list.
             // Null data values and values whose Value is null are dropped, so a failed read
-            // publishes an empty list for the path.
-            _tagPublisher?.Invoke(this, path, timestampedValues.ToList());
+            // publishes an empty list for the node id.
+            _tagPublisher?.Invoke(this, opcNodeId, timestampedValues.ToList());
         }
 
         /// <summary>

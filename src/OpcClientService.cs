@@ -955,10 +955,10 @@ namespace NationalInstruments.Skyline.OpcClient
 
 			// Nodes whose tag or database entry could not be created are taken off the OPC
 			// subscription, so no data arrives for an item that does not exist.
-			List<string> emptyTagsOnOpcIds = itemsToDeleteIfFailed.Concat(itemsToRemoveFromMonitoringIfFailed).ToList();
-			if (emptyTagsOnOpcIds.Count > 0)
+			List<string> opcNodeIdsToRemove = itemsToDeleteIfFailed.Concat(itemsToRemoveFromMonitoringIfFailed).ToList();
+			if (opcNodeIdsToRemove.Count > 0)
 			{
-				sessionWorker.RemoveNodesToMonitor(emptyTagsOnOpcIds);
+				sessionWorker.RemoveNodesToMonitor(opcNodeIdsToRemove);
 			}
 
 			if (errorEntry != null)

@@ -61,13 +61,13 @@ namespace NationalInstruments.Skyline.OpcClient
         {
             try
             {
-                var monitorCertificate = GetCertificateInfo(certificateRawData);
-                if (monitorCertificate.HasError)
+                var certificateInfoResult = GetCertificateInfo(certificateRawData);
+                if (certificateInfoResult.HasError)
                 {
-                    return monitorCertificate;
+                    return certificateInfoResult;
                 }
 
-                var certificateInfo = monitorCertificate.Result;
+                var certificateInfo = certificateInfoResult.Result;
 
                 File.WriteAllBytes(Path.Combine(TrustedCertificatesStorePath, fileName), certificateRawData);
                 certificateInfo.Name = fileName;
@@ -189,12 +189,12 @@ namespace NationalInstruments.Skyline.OpcClient
         /// <returns>OPC SSL certificate information<see cref="SslCertificateInfoModel"/> </returns>
         internal ResultTuple<SslCertificateInfoModel> GetCertificateInfo(byte[] rawData)
         {
-            Error monitorError = null;
+            Error error = null;
 
             if (rawData == null || rawData.Count() == 0)
             {
-                monitorError = new Error(OpcClientErrorCodes.BadCertificateFile);
-                return new ResultTuple<SslCertificateInfoModel>(monitorError);
+                error = new Error(OpcClientErrorCodes.BadCertificateFile);
+                return new ResultTuple<SslCertificateInfoModel>(error);
             }
 
             bool isCertificateTrusted = true;
@@ -211,12 +211,12 @@ namespace NationalInstruments.Skyline.OpcClient
             }
             catch (System.Security.Cryptography.CryptographicException)
             {
-                monitorError = new Error(OpcClientErrorCodes.BadCertificateFile);
+                error = new Error(OpcClientErrorCodes.BadCertificateFile);
             }
 
-            if (monitorError != null)
+            if (error != null)
             {
-                return new ResultTuple<SslCertificateInfoModel>(monitorError);
+                return new ResultTuple<SslCertificateInfoModel>(error);
             }
 
             return new ResultTuple<SslCertificateInfoModel>(new SslCertificateInfoModel

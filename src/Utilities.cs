@@ -21,9 +21,9 @@ namespace NationalInstruments.Skyline.OpcClient
         /// Any value without a matching case, including a new member added later, maps to Invalid
         /// rather than throwing.
         /// </summary>
-        public static MessageSecurityMode ToOpcUASecurityModeEnum(SecurityModeEnum myEnum)
+        public static MessageSecurityMode ToOpcUASecurityModeEnum(SecurityModeEnum securityMode)
         {
-            switch (myEnum)
+            switch (securityMode)
             {
                 case SecurityModeEnum.Invalid:
                     return MessageSecurityMode.Invalid;
@@ -63,9 +63,9 @@ namespace NationalInstruments.Skyline.OpcClient
         /// Unmatched values fall back to Anonymous, so an unknown token type silently becomes an
         /// anonymous login instead of raising an error.
         /// </summary>
-        public static UserTokenType ToOpcUAUserTokenTypeEnum(UserTokenTypeEnum myEnum)
+        public static UserTokenType ToOpcUAUserTokenTypeEnum(UserTokenTypeEnum tokenType)
         {
-            switch (myEnum)
+            switch (tokenType)
             {
                 case UserTokenTypeEnum.Anonymous:
                     return UserTokenType.Anonymous;

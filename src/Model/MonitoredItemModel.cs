@@ -108,9 +108,9 @@ namespace NationalInstruments.Skyline.OpcClient.Model
         /// Only six data types have a response equivalent. Every other DataType member is reported
         /// as DatatypeEnum.None.
         /// </summary>
-        private DatatypeEnum ToMonitoredItemResponseDataTypeEnum(DataType state)
+        private DatatypeEnum ToMonitoredItemResponseDataTypeEnum(DataType dataType)
         {
-            switch (state)
+            switch (dataType)
             {
                 case DataType.I4:
                     return DatatypeEnum.Int;
