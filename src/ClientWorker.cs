@@ -118,13 +118,7 @@ namespace NationalInstruments.Skyline.OpcClient
                 return resultUserIdentity.Error;
             }
 
-            error = await Connect(resultUserIdentity.Result);
-            if (error != null)
-            {
-                return error;
-            }
-
-            return null;
+            return await Connect(resultUserIdentity.Result);
         }
 
         /// <summary>
@@ -596,7 +590,7 @@ namespace NationalInstruments.Skyline.OpcClient
                     _browseTree = null;
                     return err;
                 }
-                xmlNode = new System.Xml.Linq.XElement(tree);
+                xmlNode = new XElement(tree);
                 return null;
             }
         }
@@ -750,21 +744,14 @@ namespace NationalInstruments.Skyline.OpcClient
 
         internal PartialErrorResult AddNodesToMonitor(List<OpcMonitoredItem> newItems)
         {
-            PartialErrorResult currentError = null;
             if (_stateMachine.State != ClientWorkerState.Connected)
             {
-                currentError = new PartialErrorResult(new Error(OpcClientErrorCodes.UnableToConnect, new[] { _myInfo.Url, string.Empty }));
+                PartialErrorResult currentError = new PartialErrorResult(new Error(OpcClientErrorCodes.UnableToConnect, new[] { _myInfo.Url, string.Empty }));
                 currentError.AddFailed(newItems.Select(x => x.NodeId).ToList());
                 return currentError;
             }
 
-            currentError = AddNodesToMonitorInternal(newItems);
-            if (currentError != null)
-            {
-                return currentError;
-            }
-
-            return null;
+            return AddNodesToMonitorInternal(newItems);
         }
 
         /// <summary>
@@ -888,10 +875,10 @@ namespace NationalInstruments.Skyline.OpcClient
                 foreach (string opcNodeId in requestedOpcIdsToRemove)
                 {
                     NodeId expandedId = GetExpandedNodeId(opcNodeId);
-                    // Items are matched by comparing the formatted start node id with the parsed
+                    // Items are matched by comparing the start node id with the parsed
                     // id. Ids that are not being monitored, or any id while there is no
                     // subscription yet, are silently skipped and are not reported as failed.
-                    MonitoredItem item = _subscription?.MonitoredItems.FirstOrDefault(x => (NodeId)x.StartNodeId.Format() == expandedId);
+                    MonitoredItem item = _subscription?.MonitoredItems.FirstOrDefault(x => x.StartNodeId == expandedId);
                     if (item != null)
                     {
                         itemsToRemove.Add(item, opcNodeId);
@@ -1003,8 +990,7 @@ namespace NationalInstruments.Skyline.OpcClient
         }
         public Error Write(List<OpcMonitoredItemUpdates> nodeUpdates)
         {
-            List<WriteValue> writeValues = new List<WriteValue>();
-            writeValues = nodeUpdates.SelectMany(x => GetWriteValues(x)).ToList();
+            List<WriteValue> writeValues = nodeUpdates.SelectMany(x => GetWriteValues(x)).ToList();
             return WriteNodeValue(writeValues);
 
         }
@@ -1083,8 +1069,7 @@ namespace NationalInstruments.Skyline.OpcClient
                     }
                 }
 
-                List<DataValue> values = group.Values;
-                UpdateValues(opcNodeId, values);
+                UpdateValues(opcNodeId, group.Values);
             }
         }
 

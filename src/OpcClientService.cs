@@ -204,8 +204,7 @@ namespace NationalInstruments.Skyline.OpcClient
 			// loop below checks each task on its own.
 			try
 			{
-				Task[] initializeTasks = initializeNewWorkerTasks.ToArray();
-				Task.WaitAll(initializeTasks);
+				Task.WaitAll(initializeNewWorkerTasks.ToArray());
 			}
 			catch (AggregateException)
 			{
@@ -223,7 +222,7 @@ namespace NationalInstruments.Skyline.OpcClient
 				if (IsClientWorkerInitTaskFaulted(task))
 				{
 					worker.Dispose();
-					TraceLogger.Log(_clientWorkerTracePoint, "Error while initializing the client worker: {0}", newWorkers[i].Info.Url);
+					TraceLogger.Log(_clientWorkerTracePoint, "Error while initializing the client worker: {0}", worker.Info.Url);
 					continue;
 				}
 				_clientWorkers.Add(worker);
@@ -1112,8 +1111,7 @@ namespace NationalInstruments.Skyline.OpcClient
 			}
 			foreach (KeyValuePair<ClientWorker, List<OpcMonitoredItemUpdates>> pair in workersToWrite)
 			{
-				List<OpcMonitoredItemUpdates> writeData = pair.Value;
-				pair.Key.Write(writeData);
+				pair.Key.Write(pair.Value);
 			}
 		}
 
@@ -1196,7 +1194,7 @@ namespace NationalInstruments.Skyline.OpcClient
 
 		private Error ValidateUrl(string url)
 		{
-			System.Uri validatedUrl = Utils.ParseUri(url);
+			Uri validatedUrl = Utils.ParseUri(url);
 			if (validatedUrl == null)
 			{
 				return new Error(OpcClientErrorCodes.InvalidUrlFormat, url);
@@ -1419,7 +1417,7 @@ namespace NationalInstruments.Skyline.OpcClient
 
 		private void DeleteMonitoredItemFromTagHistorian(List<string> tagNames)
 		{
-			PublishRoutedMessage(new TagInfoDeleteTagsRoutedMessage(tagNames.ToList()), true);
+			PublishRoutedMessage(new TagInfoDeleteTagsRoutedMessage(tagNames), true);
 		}
 
 		private Error RemoveAllMonitoredItemsFromSession(ClientWorker session, bool removeTags)

@@ -191,7 +191,7 @@ namespace NationalInstruments.Skyline.OpcClient
         {
             Error error = null;
 
-            if (rawData == null || rawData.Count() == 0)
+            if (rawData == null || rawData.Length == 0)
             {
                 error = new Error(OpcClientErrorCodes.BadCertificateFile);
                 return new ResultTuple<SslCertificateInfoModel>(error);

@@ -56,14 +56,10 @@ namespace NationalInstruments.Skyline.OpcClient.Model
                 // The list indexer runs inside the lock and throws ArgumentOutOfRangeException for
                 // an index outside 0..Count-1. Index and Count are read under separate locks, so a
                 // concurrent Remove can invalidate an index between the two calls.
-                MonitoredItemModel monitoredItem = null;
-
                 lock (_monitoredItems)
                 {
-                    monitoredItem = _monitoredItems[index];
+                    return _monitoredItems[index];
                 }
-
-                return monitoredItem;
             }
         }
 
@@ -74,16 +70,12 @@ namespace NationalInstruments.Skyline.OpcClient.Model
         /// <returns>List of found MonitoredItems</returns>
         public List<MonitoredItemModel> Find(Func<MonitoredItemModel, bool> queryFunction)
         {
-            List<MonitoredItemModel> items = null;
             lock (_monitoredItems)
             {
                 // queryFunction runs while the lock is held. A predicate that blocks, or that
                 // waits on another thread that needs this collection, stalls every other caller.
-                items = _monitoredItems.Where(x => queryFunction(x)).ToList();
-
+                return _monitoredItems.Where(x => queryFunction(x)).ToList();
             }
-
-            return items;
         }
 
         /// <summary>
@@ -107,16 +99,13 @@ namespace NationalInstruments.Skyline.OpcClient.Model
         /// <returns>true if the item is removed from the collection. false if the item is not removed.</returns>
         public bool Remove(MonitoredItemModel item)
         {
-            bool removed;
             lock (_monitoredItems)
             {
                 // Remove and Contains compare with the model's default equality, which is
                 // reference equality unless the model overrides it. An equal-looking copy loaded
                 // separately will not match.
-                removed = _monitoredItems.Remove(item);
+                return _monitoredItems.Remove(item);
             }
-
-            return removed;
         }
 
         /// <summary>
@@ -137,13 +126,10 @@ namespace NationalInstruments.Skyline.OpcClient.Model
         /// <returns>true if the monitoired item already exist in the collection. false if it doesn't.</returns>
         public bool Contains(MonitoredItemModel item)
         {
-            bool contains;
             lock (_monitoredItems)
             {
-                contains = _monitoredItems.Contains(item);
+                return _monitoredItems.Contains(item);
             }
-
-            return contains;
         }
 
         /// <summary>

@@ -115,7 +115,6 @@ public sealed class NodeId : IEquatable<NodeId>
 
     public string Format() => (NamespaceIndex == 0 ? "" : $"ns={NamespaceIndex};") + _kind + "=" + _id;
     public override string ToString() => Format();
-    public static explicit operator NodeId(string text) => Parse(text);
     public bool Equals(NodeId other) => other is not null && other.NamespaceIndex == NamespaceIndex && other._kind == _kind && other._id == _id;
     public override bool Equals(object obj) => Equals(obj as NodeId);
     public override int GetHashCode() => HashCode.Combine(NamespaceIndex, _kind, _id);
