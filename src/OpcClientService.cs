@@ -1,3 +1,4 @@
+using NationalInstruments.Internal;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagIngestionMessages;
@@ -373,7 +374,7 @@ namespace NationalInstruments.Skyline.OpcClient
 			return new RootEndpointResponse()
 			{
 				V1 = new V1Operations(request.Data.Privileges),
-				Version = "18.5.0.55240"
+				Version = NIAssemblyInfo.FileVersion
 			};
 		}
 
