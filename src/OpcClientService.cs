@@ -26,14 +26,9 @@ using Opc.Ua;
 
 namespace NationalInstruments.Skyline.OpcClient
 {
-	#region AttributeExported
-
 	[Export(typeof(ManagedServiceBase))]
 	[ExportMetadata("ServiceName", "OpcClient")]
 	[ExportMetadata("Option", "-oc")]
-
-	#endregion AttributeExported
-
 	public class OpcClientService : ManagedServiceBase, IOpcClientWebService
 	{
 
@@ -62,20 +57,8 @@ namespace NationalInstruments.Skyline.OpcClient
 
 		#region Constructor
 
-		#region AttributeExported
-
 		[ImportingConstructor]
-
-		#endregion AttributeExported
-
-		public OpcClientService(
-			#region AttributeExported
-
-			[Import]
-
-			#endregion AttributeExported
-
-			ManualResetEvent shutdownEvent) : base(new ManagedServiceBuilder(Name), shutdownEvent)
+		public OpcClientService([Import] ManualResetEvent shutdownEvent) : base(new ManagedServiceBuilder(Name), shutdownEvent)
 		{
 			_httpHandler = new OpcClientHttpHandler(MessageService, WorkSubscriber, InstanceSubscriber, this);
 			_clientWorkers = new List<ClientWorker>();
