@@ -52,7 +52,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job01_StartAndStop()
+        public async Task StartAndStop()
         {
             // A wrong MongoDB password stops the start with InvalidConfiguration.
             string badConfig = _fixture.WriteConfig("wrong-password.json", "wrong");
@@ -78,7 +78,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job02_VersionAndOperations()
+        public async Task VersionAndOperations()
         {
             var (status, root) = await _fixture.Get("/niopcclient");
             Assert.Equal(HttpStatusCode.OK, status);
@@ -93,7 +93,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job03_ClientCertificate()
+        public async Task ClientCertificate()
         {
             HttpResponseMessage response = await _fixture.Http.GetAsync("/niopcclient/v1/certificate");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
@@ -110,7 +110,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job04_ListServerCertificates()
+        public async Task ListServerCertificates()
         {
             string name = Guid.NewGuid() + ".der";
             JToken uploaded = await UploadCertificate(name, "CN=Job04");
@@ -125,7 +125,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job05_UploadServerCertificate()
+        public async Task UploadServerCertificate()
         {
             string name = Guid.NewGuid() + ".der";
             JToken uploaded = await UploadCertificate(name, "CN=Job05");
@@ -134,7 +134,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job06_DeleteServerCertificates()
+        public async Task DeleteServerCertificates()
         {
             string name = Guid.NewGuid() + ".der";
             await UploadCertificate(name, "CN=Job06");
@@ -147,7 +147,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job07_DiscoverEndpoints()
+        public async Task DiscoverEndpoints()
         {
             var (status, endpoints) = await _fixture.Get("/niopcclient/v1/endpoints?uri=" + Uri.EscapeDataString($"opc.tcp://localhost:{_fixture.OpcServer.Port}"));
             Assert.Equal(HttpStatusCode.OK, status);
@@ -159,7 +159,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job08_CreateSession()
+        public async Task CreateSession()
         {
             JToken anonymous = await _fixture.CreateSession("job08-anonymous", "127.0.0.8");
             Assert.Equal("Connected", (string)anonymous["state"]);
@@ -194,7 +194,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job09_ListSessions()
+        public async Task ListSessions()
         {
             JToken session = await _fixture.CreateSession("job09", "127.0.0.9");
             string id = (string)session["id"];
@@ -207,7 +207,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job10_UpdateSessions()
+        public async Task UpdateSessions()
         {
             string id = (string)(await _fixture.CreateSession("job10", "127.0.0.10"))["id"];
             var (status, partial) = await _fixture.Post("/niopcclient/v1/update-sessions", new object[]
@@ -225,7 +225,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job11_DeleteSessions()
+        public async Task DeleteSessions()
         {
             string id = (string)(await _fixture.CreateSession("job11", "127.0.0.11"))["id"];
             await _fixture.CreateItems(id, new { displayName = "tests.job11.counter", opcNodeId = "ns=1;s=Demo.Counter" });
@@ -239,7 +239,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job12_Browse()
+        public async Task Browse()
         {
             string id = (string)(await _fixture.CreateSession("job12", "127.0.0.12"))["id"];
             var (status, root) = await _fixture.Get($"/niopcclient/v1/sessions/{id}/browse/?depth=3");
@@ -260,7 +260,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job13_ReadAttributes()
+        public async Task ReadAttributes()
         {
             string id = (string)(await _fixture.CreateSession("job13", "127.0.0.13"))["id"];
             var (status, read) = await _fixture.Get($"/niopcclient/v1/sessions/{id}/attributes/ns=1;s=Demo.Double");
@@ -273,7 +273,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job14_CreateMonitoredItems()
+        public async Task CreateMonitoredItems()
         {
             string id = (string)(await _fixture.CreateSession("job14", "127.0.0.14"))["id"];
             JToken created = await _fixture.CreateItems(id, new { displayName = "tests.job14.counter", opcNodeId = "ns=1;s=Demo.Counter", opcSamplingInterval = 500 });
@@ -290,7 +290,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job15_ListMonitoredItems()
+        public async Task ListMonitoredItems()
         {
             string id = (string)(await _fixture.CreateSession("job15", "127.0.0.15"))["id"];
             await _fixture.CreateItems(id,
@@ -306,7 +306,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job16_PauseAndResume()
+        public async Task PauseAndResume()
         {
             string id = (string)(await _fixture.CreateSession("job16", "127.0.0.16"))["id"];
             string itemId = (string)(await _fixture.CreateItems(id, new { displayName = "tests.job16.counter", opcNodeId = "ns=1;s=Demo.Counter" })).Single()["id"];
@@ -325,7 +325,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job17_DeleteMonitoredItems()
+        public async Task DeleteMonitoredItems()
         {
             string id = (string)(await _fixture.CreateSession("job17", "127.0.0.17"))["id"];
             string itemId = (string)(await _fixture.CreateItems(id, new { displayName = "tests.job17.counter", opcNodeId = "ns=1;s=Demo.Counter" })).Single()["id"];
@@ -339,7 +339,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job18_NodeValuesToTags()
+        public async Task NodeValuesToTags()
         {
             string id = (string)(await _fixture.CreateSession("job18", "127.0.0.18"))["id"];
             await _fixture.CreateItems(id, new { displayName = "tests.job18.counter", opcNodeId = "ns=1;s=Demo.Counter" });
@@ -351,7 +351,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job19_TagsToNodeValues()
+        public async Task TagsToNodeValues()
         {
             string id = (string)(await _fixture.CreateSession("job19", "127.0.0.19"))["id"];
             await _fixture.CreateItems(id, new { displayName = "tests.job19.double", opcNodeId = "ns=1;s=Demo.Double", direction = "Write" });
@@ -364,7 +364,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job20_TagDeletedElsewhere()
+        public async Task TagDeletedElsewhere()
         {
             string id = (string)(await _fixture.CreateSession("job20", "127.0.0.20"))["id"];
             string itemId = (string)(await _fixture.CreateItems(id, new { displayName = "tests.job20.counter", opcNodeId = "ns=1;s=Demo.Counter" })).Single()["id"];
@@ -375,7 +375,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job21_Restart()
+        public async Task Restart()
         {
             string id = (string)(await _fixture.CreateSession("job21", "127.0.0.21"))["id"];
             string itemId = (string)(await _fixture.CreateItems(id, new { displayName = "tests.job21.counter", opcNodeId = "ns=1;s=Demo.Counter" })).Single()["id"];
@@ -394,7 +394,7 @@ namespace OpcClient.Tests
         }
 
         [Fact]
-        public async Task Job22_Reconnect()
+        public async Task Reconnect()
         {
             using (DemoServer server = new DemoServer(Path.Combine(Path.GetTempPath(), "opcclient-reconnect-" + Guid.NewGuid().ToString("N"))))
             {
